@@ -460,7 +460,7 @@ public sealed class WeeklyHermitPlugin : BaseUnityPlugin
 		// no further visit.
 		screen.SetCancel(Decline(hermit).GetLocalizedString(), _ =>
 		{
-			RaceDataManager.Instance.AddRaceEvent(RaceEvent.GUEST_HERMIT);
+			RaceDataManager.Instance.AddRaceEvent(RaceEvent.StraightEnding_ENDLESS);
 			Checkpoint.Resolve();
 		}, false);
 		screen.Display();
