@@ -133,7 +133,7 @@ public class JobTests
 	public void J7_BuyingOrDecliningSettlesTheDay()
 	{
 		using var game = new Game("", World);
-		Assert.Contains("race events: GUEST_HERMIT", game.Do("day 9", "frames 2", "decline"));
+		Assert.Contains("race events: StraightEnding_ENDLESS", game.Do("day 9", "frames 2", "decline"));
 		Assert.Contains("Day 9, no hermit", game.Do("day 9"));
 		Assert.Contains("army: ", game.Do("day 16", "frames 2", "buy 1"));
 		Assert.Contains("Day 16, no hermit", game.Do("day 16"));
