@@ -1,17 +1,10 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.IO;
-using System.Runtime.CompilerServices;
 using BepInEx;
-using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
 using SuperFantasyKingdom;
-using SuperFantasyKingdom.UI;
-using UnityEngine;
-using UnityEngine.Localization;
-using UnityEngine.UI;
 
 namespace WeeklyHermit
 {
