@@ -64,13 +64,13 @@ public sealed class WeeklyHermitPlugin : BaseUnityPlugin
 	private static UICardUnit inspectedCard;
 	private void Awake()
 	{
-		string result = Application.version;
+		string gameVersion = Application.version;
 		// Version compares each component as an integer, so "0.8.071" becomes 0.8.71. A game
 		// version of 0.8.1 is older and logs nothing, 0.9.0 is newer and warns, and an unparseable
 		// string also warns.
-		if (!Version.TryParse(result, out Version version) ||
+		if (!Version.TryParse(gameVersion, out Version version) ||
 			version > new Version("0.8.071")) Logger.LogWarning(
-			"Super Fantasy Kingdom " + result +
+			"Super Fantasy Kingdom " + gameVersion +
 			" is untested for this mod. Last tested on 0.8.071. " +
 			"If you encounter an issue while playing with this mod, report it at " +
 			"https://weekly-hermit.example/issues");
@@ -449,7 +449,7 @@ public sealed class WeeklyHermitPlugin : BaseUnityPlugin
 		// Init runs first and resets the reused screen. The callback set next is what the AddUnit
 		// and AddBuyButton patches check when Units creates the cards.
 		screen.SetUseCardSelectCallback(true);
-		screen.SetCallback(new Action<int, ResourceAmount[]>(ResolveRecruitment));
+		screen.SetCallback(ResolveRecruitment);
 		// Bans are disabled, and every card is drawn through offer.Draw.
 		screen.CanBan(0, "", "", "");
 		screen.Units(offer.Draw, getUnitCost, true, true);
