@@ -49,7 +49,7 @@ public class JobTests
 	private const string Offer = "The Hermit (Hermit)";
 
 	[Fact]
-	public void J1_AwakeBindsClampedSettingsWarnsOnVersionAndOnDestroyUnpatches()
+	public void AwakeBindsClampedSettingsWarnsOnVersionAndOnDestroyUnpatches()
 	{
 		using var game = new Game("[Schedule]\nIntervalDays = 3\n[Recruitment]\nRecruitChoices = 0\n", World);
 		string offer = game.Do("day 5", "frames 2");
@@ -63,7 +63,7 @@ public class JobTests
 	}
 
 	[Fact]
-	public void J2_RepeatDaysFollowTheScheduleSettings()
+	public void RepeatDaysFollowTheScheduleSettings()
 	{
 		using (var off = new Game("[Schedule]\nEnableRepeatVisits = false\n", World))
 			Assert.Contains("Day 9, no hermit", off.Do("day 9"));
@@ -75,7 +75,7 @@ public class JobTests
 	}
 
 	[Fact]
-	public void J3_OneHermitASceneIsParkedOnAnUnsettledRepeatDay()
+	public void OneHermitASceneIsParkedOnAnUnsettledRepeatDay()
 	{
 		using var game = new Game("", World);
 		Assert.Contains("Day 9, the hermit waits", game.Do("day 9"));
@@ -86,7 +86,7 @@ public class JobTests
 	}
 
 	[Fact]
-	public void J4_OfferWaitsForTwoClearFramesAndDropsWithTheGameOrTheDay()
+	public void OfferWaitsForTwoClearFramesAndDropsWithTheGameOrTheDay()
 	{
 		using var game = new Game("", World);
 		Assert.DoesNotContain(Offer, game.Do("day 9", "frames 1", "frames 1 dialogue", "frames 1", "frames 1 overlay", "frames 1"));
@@ -104,7 +104,7 @@ public class JobTests
 	}
 
 	[Fact]
-	public void J5_RepeatOfferShowsTheHermitsDrawOfEligibleRecruits()
+	public void RepeatOfferShowsTheHermitsDrawOfEligibleRecruits()
 	{
 		using var game = new Game("[Recruitment]\nRecruitChoices = 2\n", World);
 		string offer = game.Do("day 9", "frames 2");
@@ -117,7 +117,7 @@ public class JobTests
 	}
 
 	[Fact]
-	public void J6_RerollsFollowEligibilityTheDeckAndShortOffers()
+	public void RerollsFollowEligibilityTheDeckAndShortOffers()
 	{
 		using var game = new Game("[Recruitment]\nRecruitChoices = 2\n", World);
 		Assert.Contains("reroll on", game.Do("day 9", "frames 2"));
@@ -130,7 +130,7 @@ public class JobTests
 	}
 
 	[Fact]
-	public void J7_BuyingOrDecliningSettlesTheDay()
+	public void BuyingOrDecliningSettlesTheDay()
 	{
 		using var game = new Game("", World);
 		Assert.Contains("race events: StraightEnding_ENDLESS", game.Do("day 9", "frames 2", "decline"));
@@ -140,7 +140,7 @@ public class JobTests
 	}
 
 	[Fact]
-	public void J8_BackFromARepeatCardsDetailsSelectsItsBuyButton()
+	public void BackFromARepeatCardsDetailsSelectsItsBuyButton()
 	{
 		using var game = new Game("", World);
 		string card = Regex.Match(game.Do("day 9", "frames 2"), @"card 2: (\w+)").Groups[1].Value;
@@ -150,7 +150,7 @@ public class JobTests
 	}
 
 	[Fact]
-	public void J9_NativeHermitEndsPlainlyWithoutRecruitsAndNarrowsItsRerolls()
+	public void NativeHermitEndsPlainlyWithoutRecruitsAndNarrowsItsRerolls()
 	{
 		using (var empty = new Game("", new[] { "unlock footman Human", "race human" }))
 			Assert.Contains("Day 2, no hermit", empty.Do("day 2", "talk"));
